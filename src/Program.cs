@@ -83,6 +83,8 @@ namespace RDP_IPConfig_Set
 
                     consoleOutPut("basicconfig: " + configLocation, showConsole);
             
+                    try
+                    {
                 // The base config overwrites any existing saved file on every run.
                 File.Copy(configLocation, saveLocation, true);
 
@@ -91,8 +93,6 @@ namespace RDP_IPConfig_Set
                
                     consoleOutPut("copy after", showConsole);
 
-                    try
-                    {
 
                         StringBuilder str = new StringBuilder();
                         string path = "";
@@ -132,8 +132,10 @@ namespace RDP_IPConfig_Set
         public static string GetIPbyNetStat()
         {
             string foundIP = "";
+            bool severalIPs = false;
             // Any failure returns an empty string, so the caller falls back to the session
-            // address.
+            // address. So do connections from several addresses, as netstat cannot tell which
+            // one is this user's.
             try {
            
                 using (Process p = new Process())
@@ -163,12 +165,12 @@ namespace RDP_IPConfig_Set
                     string[] rows = System.Text.RegularExpressions.Regex.Split(content, "\r\n");
                     foreach (string row in rows)
                     {
-                        // This matches "3389" anywhere in the row, including inside other
-                        // addresses, ports or the PID column.
+                        // Only rows whose local address is on port 3389 count, not other ports,
+                        // PIDs or outgoing connections to port 3389.
                         if (row.Contains("3389"))
                         {
                             string[] tokens = System.Text.RegularExpressions.Regex.Split(row, "\\s+");
-                            if (tokens.Length > 4 && (tokens[1].Equals("UDP") || tokens[1].Equals("TCP")))
+                            if (tokens.Length > 4 && (tokens[1].Equals("UDP") || tokens[1].Equals("TCP")) && tokens[2].EndsWith(":3389"))
                             {
                                 // Bracketed addresses are replaced by a fixed placeholder so that
                                 // cutting at the first colon leaves an address instead of part of
@@ -179,7 +181,11 @@ namespace RDP_IPConfig_Set
                                 string IPFound = System.Text.RegularExpressions.Regex.Replace(tokens[3], @"\[(.*?)\]", "1.1.1.1");
                                                                IPFound = IPFound.Substring(0,IPFound.IndexOf(":"));
 
-                                if (!IPFound.Equals(Adress))  foundIP = IPFound;
+                                if (!IPFound.Equals(Adress))
+                                {
+                                    severalIPs = severalIPs || (foundIP != "" && !foundIP.Equals(IPFound));
+                                    foundIP = IPFound;
+                                }
                             }
 
                         }
@@ -191,7 +197,7 @@ namespace RDP_IPConfig_Set
             {
                  Console.WriteLine(objException.Message);
             }
-            return foundIP;
+            return severalIPs ? "" : foundIP;
         }
     }
 }

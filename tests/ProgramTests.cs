@@ -69,21 +69,37 @@ namespace RDP_IPConfig_Set.Tests
             Assert.Equal("ip=10.1.2.3\r\n", File.ReadAllText(SavedConfig));
         }
 
+        static Socket Connect(string from)
+        {
+            Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            client.Bind(new IPEndPoint(IPAddress.Parse(from), 0));
+            client.Connect(IPAddress.Loopback, 3389);
+            return client;
+        }
+
         [Fact]
-        public void UseExternalIPTakesTheAddressOfTheConnectionOnPort3389()
+        public void UseExternalIPTakesTheAddressOfTheOnlyConnectionToPort3389()
         {
             TcpListener listener = new TcpListener(IPAddress.Any, 3389);
             listener.Start();
-            using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            Socket first = Connect("127.0.0.2");
+            // The clients are closed first, so no TIME_WAIT row stays on port 3389 for a later run.
+            using (Socket firstAccepted = listener.AcceptSocket())
+            using (first)
             {
-                client.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
-                client.Connect(IPAddress.Loopback, 3389);
-                using (Socket accepted = listener.AcceptSocket())
+                // The row of the connecting side, 127.0.0.2 to 127.0.0.1:3389, is not taken.
+                Run(User + " 192.0.2.10\n", "-useExternalIP");
+                Assert.Equal("ip=127.0.0.2\r\n", File.ReadAllText(SavedConfig));
+
+                Run(User + " 192.0.2.10\n");
+                Assert.Equal("ip=192.0.2.10\r\n", File.ReadAllText(SavedConfig));
+
+                // With a second client on port 3389 the user's own one is unknown, so the session address stays.
+                Socket second = Connect("127.0.0.3");
+                using (Socket secondAccepted = listener.AcceptSocket())
+                using (second)
                 {
                     Run(User + " 192.0.2.10\n", "-useExternalIP");
-                    Assert.Matches(@"^ip=127\.0\.0\.[12]\r\n$", File.ReadAllText(SavedConfig));
-
-                    Run(User + " 192.0.2.10\n");
                     Assert.Equal("ip=192.0.2.10\r\n", File.ReadAllText(SavedConfig));
                 }
             }
