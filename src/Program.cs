@@ -50,19 +50,19 @@ namespace RDP_IPConfig_Set
                     {
                         consoleOutPut("IP:" + session.ClientIPAddress+ "| Environment.UserName: " + System.Environment.UserName +" |  session.UserName: " + session.UserName , showConsole);
                        
-                            string Found_IP = GetIPbyNetStat();
-                            string found = session.ClientIPAddress.ToString();
+                            string externalIP = GetIPbyNetStat();
+                            string sessionIP = session.ClientIPAddress.ToString();
 
                        
                         if (ExternalIPUsage)
                         {
                             // The netstat address is used only when one was found and it differs
                             // from the session's own client address.
-                            if ((Found_IP.Length > 0) && !found.Equals(Found_IP))
+                            if ((externalIP.Length > 0) && !sessionIP.Equals(externalIP))
                             {
 
-                                consoleOutPut("External-IP:" + Found_IP, showConsole);
-                                found_IP = Found_IP;
+                                consoleOutPut("External-IP:" + externalIP, showConsole);
+                                found_IP = externalIP;
                          
 
                             }
