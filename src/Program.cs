@@ -175,16 +175,16 @@ namespace RDP_IPConfig_Set
                                 // Bracketed addresses are replaced by a fixed placeholder so that
                                 // cutting at the first colon leaves an address instead of part of
                                 // an IPv6 literal.
-                                string Adress = System.Text.RegularExpressions.Regex.Replace(tokens[2], @"\[(.*?)\]", "1.1.1.1");
-                                                   Adress =   Adress.Substring(0,Adress.IndexOf(":"));
+                                string localIP = System.Text.RegularExpressions.Regex.Replace(tokens[2], @"\[(.*?)\]", "1.1.1.1");
+                                                   localIP =   localIP.Substring(0,localIP.IndexOf(":"));
 
-                                string IPFound = System.Text.RegularExpressions.Regex.Replace(tokens[3], @"\[(.*?)\]", "1.1.1.1");
-                                                               IPFound = IPFound.Substring(0,IPFound.IndexOf(":"));
+                                string remoteIP = System.Text.RegularExpressions.Regex.Replace(tokens[3], @"\[(.*?)\]", "1.1.1.1");
+                                                               remoteIP = remoteIP.Substring(0,remoteIP.IndexOf(":"));
 
-                                if (!IPFound.Equals(Adress))
+                                if (!remoteIP.Equals(localIP))
                                 {
-                                    severalIPs = severalIPs || (foundIP != "" && !foundIP.Equals(IPFound));
-                                    foundIP = IPFound;
+                                    severalIPs = severalIPs || (foundIP != "" && !foundIP.Equals(remoteIP));
+                                    foundIP = remoteIP;
                                 }
                             }
 
