@@ -159,7 +159,6 @@ namespace RDP_IPConfig_Set
                     // waited on while its output is still unread.
                     string content = stdOutput.ReadToEnd() + stdError.ReadToEnd();
                     p.WaitForExit();
-                    string exitStatus = p.ExitCode.ToString();
 
                     //Get The Rows
                     string[] rows = System.Text.RegularExpressions.Regex.Split(content, "\r\n");
